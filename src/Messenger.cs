@@ -99,7 +99,7 @@ namespace RemoSharpRhino
             IsConnected = true;
             // The first open announces Connect; every open after that announces Reconnect, because
             // the flag is cleared below.
-            LifeCycle actionType = intentionalConnection ? LifeCycle.Connect : LifeCycle.Reconnect;
+            LifeCycle actionType = intentionalConnection ? LifeCycle.handshake : LifeCycle.reconnect;
             var initialMessage = new RemoLifeCycle(username, session_id, actionType);
             SendMessage(initialMessage.Serialize());
             intentionalConnection = false;

@@ -1,12 +1,10 @@
 using Grasshopper.Kernel;
 using System;
 using System.Linq;
-using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using RemoSharpRhino.UI;
 using Rhino;
-using Grasshopper.Kernel.Parameters.Hints;
 using System.Collections.Generic;
 
 namespace RemoSharpRhino.RemoCommand

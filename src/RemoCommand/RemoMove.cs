@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using System.Linq;
 using Grasshopper.Kernel.Special;
 using RemoSharpRhino.UI;
-using Grasshopper.Kernel.Attributes;
 using System.Collections.Generic;
 
 

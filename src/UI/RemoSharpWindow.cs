@@ -14,15 +14,11 @@ using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI.Canvas.Interaction;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Special;
-using Grasshopper.Kernel.Types;
 using Grasshopper.Kernel.Undo;
-using Grasshopper.Kernel.Undo.Actions;
 using Newtonsoft.Json.Linq;
 using RemoSharpRhino.RemoCommand;
 using Rhino;
-using Rhino.DocObjects;
 using WebSocketSharp;
 using Eto.Forms;
 using Eto.Drawing;
@@ -157,7 +153,7 @@ namespace RemoSharpRhino.UI
             // Padding 5 * 5.5 = 27.5, which Convert.ToInt32 rounds to 28. That is the horizontal
             // margin subtracted from the username box width.
             inset = Convert.ToInt32(Padding.Left * 5.5);
-            Icon = Utilities.EtoIconFromBytes(Properties.Resources.RemoSharpIcon);
+            Icon = Utilities.EtoIconFromBytes(RemoSharpRhino.Properties.Resources.RemoSharpIcon);
             Resizable = false;
 
             // The Create* sections assign the control fields. Every statement below that touches a
