@@ -359,7 +359,7 @@ namespace RemoSharpRhino.UI
             try
             {
                 // Setup connection and request
-                var options = new RestClientOptions($"https://www.sync-service.example")
+                var options = new RestClientOptions(Environment.GetEnvironmentVariable("SYNC_AUTH_URL") ?? $"https://www.sync-service.example")
                 {
                     Timeout = TimeSpan.FromSeconds(10) // Wait for 10 seconds
                 };
