@@ -20,6 +20,7 @@ namespace RemoSharpRhino
         private WebSocket _webSocket;
         private EventHandler<MessageEventArgs> _onMessageHandler;
         private Action<string> _messageCallback;
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _earlyMessages = new();
 
         public string username;
         internal string password;
@@ -64,7 +65,8 @@ namespace RemoSharpRhino
             _webSocket.OnError += WebSocket_OnError;
 
             // Connect blocks, and OnOpen may send the lifecycle message before the constructor
-            // returns.
+            // returns, so answers that arrive before the caller's StartReceiving are queued for it.
+            StartReceiving(_earlyMessages.Enqueue);
             _webSocket.Connect();
 
             Parent = parent;
@@ -283,6 +285,8 @@ namespace RemoSharpRhino
             };
 
             _webSocket.OnMessage += _onMessageHandler;
+            while (_earlyMessages.TryDequeue(out var early))
+                onMessageReceived(early);
         }
 
         public void StopReceiving()
