@@ -974,7 +974,7 @@ namespace RemoSharpRhino.UI
 
             if (currentDoc == null || Document != currentDoc) return;
 
-            bool wireDeleted = false;
+            bool wireDeleted = e.Objects.Any(obj => obj is GH_Relay);
             var deletedGuids = new HashSet<Guid>(e.Objects.Select(obj => obj.InstanceGuid));
 
             RemoDelete remoDelete = new RemoDelete(
