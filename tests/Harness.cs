@@ -67,10 +67,13 @@ namespace RemoSharpRhino.Tests
 
         public static void Ui(Action action) => Ui(() => { action(); return 0; });
 
-        public static void WaitFor(Func<bool> condition, string what, int ms = 8000)
+        /// <summary>Runs on the UI thread without waiting, e.g. a click that asks a question.</summary>
+        public static void Later(Action action) => RhinoApp.InvokeOnUiThread(action);
+
+        public static void WaitFor(Func<bool> condition, string what, int ms = 8000, bool onUi = true)
         {
             var until = DateTime.Now.AddMilliseconds(ms);
-            while (!Ui(condition))
+            while (!(onUi ? Ui(condition) : condition()))
             {
                 if (DateTime.Now > until) throw new TimeoutException("Waited for: " + what);
                 Thread.Sleep(20);
@@ -79,7 +82,7 @@ namespace RemoSharpRhino.Tests
 
         /// <summary>Waits for a line on the command line written after the mark.</summary>
         public static void WaitForLine(int mark, string text, int ms = 8000) =>
-            WaitFor(() => Output.IndexOf(text, mark, StringComparison.Ordinal) >= 0, text, ms);
+            WaitFor(() => Output.IndexOf(text, mark, StringComparison.Ordinal) >= 0, text, ms, false);
 
         public static void Answer(int mark, string answer)
         {
