@@ -223,6 +223,11 @@ namespace RemoSharpRhino
             }
 
             _webSocket = CreateWebSocket();
+            // Rebinds the saved callback to the new socket; without this, incoming messages would
+            // stop after a reconnect. Bound before Connect, so a message that arrives right after
+            // the open is not dropped.
+            if (_messageCallback != null)
+                StartReceiving(_messageCallback);
             try
             {
                 _webSocket.Connect();
@@ -233,11 +238,6 @@ namespace RemoSharpRhino
                 IsConnected = false;
                 Utilities.Log("Connection failed: " + ex.Message);
             }
-
-            // Rebinds the saved callback to the new socket; without this, incoming messages would
-            // stop after a reconnect.
-            if (_messageCallback != null)
-                StartReceiving(_messageCallback);
         }
 
         private WebSocket CreateWebSocket()
