@@ -111,8 +111,9 @@ namespace RemoSharpRhino.Tests
         {
             Type(w, "UsernameTextBox", Email);
             Type(w, "PasswordBox", password);
+            string before = Status(w);
             Click(w, "LoginButton");
-            WaitFor(() => !string.IsNullOrEmpty(Status(w)), "the login answer");
+            WaitFor(() => Status(w) != before, "the login answer");
         }
 
         public static void ChooseServer(RemoSharpWindow w, string address)
