@@ -1446,7 +1446,7 @@ namespace RemoSharpRhino.UI
    DateTime currentTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, utcZone);  
   
    // An unparsable string returns "Invalid date" instead of throwing inside the paint handler.
-   if (!DateTime.TryParse(isoTimestamp, null, System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime past))  
+   if (!DateTime.TryParse(isoTimestamp, null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime past))  
    {  
       return "Invalid date";  
    }  
