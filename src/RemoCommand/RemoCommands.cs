@@ -264,7 +264,7 @@ namespace RemoSharpRhino.RemoCommand
 
 
                 // get all the ids for pivot, selection etc. 
-                IEnumerable<IGH_DocumentObject> extractedObjects = from o in guids select doc.FindObject(o, false);
+                IEnumerable<IGH_DocumentObject> extractedObjects = from o in GUID_XMLDict.Keys select doc.FindObject(o, false);
 
                 // mark them as unselected in the document
                 var allObjs = extractedObjects
