@@ -62,6 +62,7 @@ namespace RemoSharpRhino.Tests
                 try { done.SetResult(func()); }
                 catch (Exception e) { done.SetException(e); }
             }));
+            if (!done.Task.Wait(30000)) throw new TimeoutException("The UI thread did not answer");
             return done.Task.Result;
         }
 
