@@ -229,15 +229,14 @@ namespace RemoSharpRhino.Tests
         }
 
         /// <summary>Pixels of the painted canvas in the rectangle that pass the test.</summary>
-        private static int Pixels(Rectangle r, Func<Color, bool> test) => Ui(() =>
+        private static int Pixels(Rectangle r, Func<Color, bool> test)
         {
-            using var b = new Bitmap(800, 600);
-            Canvas.DrawToBitmap(b, new Rectangle(0, 0, 800, 600));
+            using var b = Paint();
             int n = 0;
             for (int x = r.Left; x < r.Right; x++)
                 for (int y = r.Top; y < r.Bottom; y++)
                     if (test(b.GetPixel(x, y))) n++;
             return n;
-        });
+        }
     }
 }

@@ -43,6 +43,15 @@ namespace RemoSharpRhino.Tests
         }
 
         public static GH_Canvas Canvas => Instances.ActiveCanvas;
+        public static ToolStrip Toolbar => (ToolStrip)Instances.DocumentEditor.Controls[0].Controls[1];
+
+        /// <summary>The canvas painted to a bitmap.</summary>
+        public static Bitmap Paint() => Ui(() =>
+        {
+            var bmp = new Bitmap(Canvas.Width, Canvas.Height);
+            Canvas.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+            return bmp;
+        });
         public static string Output => Out.ToString();
 
         public static int FreePort()

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Grasshopper;
 using Grasshopper.GUI.Canvas.Interaction;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Components;
@@ -22,7 +21,17 @@ namespace RemoSharpRhino.Tests
         private static IGH_Param In(IGH_DocumentObject c) => ((IGH_Component)c).Params.Input[0];
         private static IGH_Param Out(IGH_DocumentObject c) => ((IGH_Component)c).Params.Output[0];
         private static void Link(IGH_Param from, IGH_Param to) => Ui(() => to.AddSource(from));
-        private static ToolStrip Toolbar => (ToolStrip)Instances.DocumentEditor.Controls[0].Controls[1];
+
+        /// <summary>C1's output feeds C2's input A and a free point param.</summary>
+        private static (IGH_DocumentObject c1, IGH_DocumentObject c2, IGH_DocumentObject p) Fan()
+        {
+            var c1 = Add(new Component_Addition(), 100, 100);
+            var c2 = Add(new Component_Addition(), 300, 100);
+            var p = Add(new Param_Point(), 300, 200);
+            Link(Out(c1), In(c2));
+            Link(Out(c1), (IGH_Param)p);
+            return (c1, c2, p);
+        }
 
         private static void Tap(PointF p)
         {
@@ -58,11 +67,7 @@ namespace RemoSharpRhino.Tests
         {
             var w = OpenWindow();
             using var peer = new Peer(Connect(w));
-            var c1 = Add(new Component_Addition(), 100, 100);
-            var c2 = Add(new Component_Addition(), 300, 100);
-            var p = Add(new Param_Point(), 300, 200);
-            Link(Out(c1), In(c2));
-            Link(Out(c1), (IGH_Param)p);
+            var (c1, c2, p) = Fan();
 
             Tap(new PointF(145, 110));
             Key(Keys.Delete);
@@ -133,11 +138,7 @@ namespace RemoSharpRhino.Tests
         {
             var w = OpenWindow();
             using var peer = new Peer(Connect(w));
-            var c1 = Add(new Component_Addition(), 100, 100);
-            var c2 = Add(new Component_Addition(), 300, 100);
-            var p = Add(new Param_Point(), 300, 200);
-            Link(Out(c1), In(c2));
-            Link(Out(c1), (IGH_Param)p);
+            var (c1, c2, p) = Fan();
 
             foreach (var (at, recipient) in new[] { (new PointF(235, 100), c2), (new PointF(235, 150), p) })
             {

@@ -16,8 +16,6 @@ namespace RemoSharpRhino.Tests
     {
         private static readonly string[] Buttons = { "RemoParam", "SyncComponents", "SyncAnnotations", "Look", "Select", "ComponentInfo" };
 
-        private static ToolStripItemCollection Toolbar => Ui(() => ((ToolStrip)Instances.DocumentEditor.Controls[0].Controls[1]).Items);
-
         private static string CredentialsFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RemoSharp", "credentials.json");
 
         /// <summary>The peer adds an object and waits until the server replays it, so it is stored.</summary>
@@ -142,7 +140,7 @@ namespace RemoSharpRhino.Tests
             using var peer = new Peer(Ui(() => Get<Eto.Forms.TextBox>(w, "SessionIdTextBox").Text));
             Connect(w);
             Assert.Equal(local.InstanceGuid, (Guid)peer.Next(CommandType.ObjectAdd)["object_guids"][0]);
-            Assert.All(Buttons, b => Assert.True(Toolbar.ContainsKey(b)));
+            Assert.All(Buttons, b => Assert.True(Ui(() => Toolbar.Items.ContainsKey(b))));
             Assert.False(Enabled(w, "UsernameTextBox") || Enabled(w, "ConnectButton"));
             Assert.True(Enabled(w, "DisconnectButton"));
         }
@@ -192,7 +190,7 @@ namespace RemoSharpRhino.Tests
                 leave(w);
                 WaitForLine(mark, "left session '" + sid + "'");
                 Assert.Null(Ui(() => w.messenger));
-                Assert.DoesNotContain(Buttons, b => Toolbar.ContainsKey(b));
+                Assert.DoesNotContain(Buttons, b => Ui(() => Toolbar.Items.ContainsKey(b)));
                 if (Plugin.WindowOpen) Assert.True(Enabled(w, "ConnectButton") && !Enabled(w, "DisconnectButton"));
             }
         }

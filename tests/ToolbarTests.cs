@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
@@ -14,19 +13,12 @@ namespace RemoSharpRhino.Tests
 {
     public class ToolbarTests
     {
-        static Action Btn(string name) => () => ((ToolStrip)Instances.DocumentEditor.Controls[0].Controls[1]).Items[name].PerformClick();
+        static Action Btn(string name) => () => Toolbar.Items[name].PerformClick();
 
         static void Select(params IGH_DocumentObject[] objs) => Ui(() =>
         {
             Canvas.Document.DeselectAll();
             foreach (var o in objs) o.Attributes.Selected = true;
-        });
-
-        static Bitmap Paint() => Ui(() =>
-        {
-            var bmp = new Bitmap(800, 600);
-            Canvas.DrawToBitmap(bmp, new Rectangle(0, 0, 800, 600));
-            return bmp;
         });
 
         /// <summary>Answers the dialog asked after the mark; one with other choices is dismissed, failing the test.</summary>
