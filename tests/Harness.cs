@@ -179,6 +179,7 @@ namespace RemoSharpRhino.Tests
             private readonly TextWriter console = Console.Out;
             public override Encoding Encoding => Encoding.UTF8;
             public override void Write(char value) { lock (text) text.Append(value); console.Write(value); }
+            public override void WriteLine(string value) { lock (text) text.AppendLine(value); console.WriteLine(value); }
             public override string ToString() { lock (text) return text.ToString(); }
         }
     }
