@@ -65,13 +65,29 @@ namespace RemoSharpRhino.Tests
             var a = Put(new Param_Point(), 100, 100, peer);
             var b = Put(new Param_Point(), 100, 200, peer);
             Share(a, b);
-            Ui(() => { a.Attributes.Pivot = new PointF(300, 150); a.Attributes.ExpireLayout(); b.Attributes.Pivot = new PointF(300, 250); b.Attributes.ExpireLayout(); });
+            Ui(() => { a.Attributes.Pivot = new PointF(-300, 150); a.Attributes.ExpireLayout(); b.Attributes.Pivot = new PointF(300, 250); b.Attributes.ExpireLayout(); });
             var move = new RemoMove(Peer.Name, peer.Session, new IGH_DocumentObject[] { a, b });
             move.xy[1] = new float[] { 0, 0 };
+            // A real canvas's bounds reach past the pivot, so the bounds corner is not the pivot.
+            move.xywh[0] = new float[] { -310, 140, 70, 30 };
             peer.Send(move);
-            WaitFor(() => Here(a).Attributes.Pivot == new PointF(300, 150), "the move");
+            WaitFor(() => Here(a).Attributes.Pivot == new PointF(-300, 150), "the move");
             Assert.Equal(new RectangleF(300, 250, 50, 20), Ui(() => Here(b).Attributes.Bounds));
             Assert.Equal(new PointF(300, 250), Ui(() => Here(b).Attributes.Pivot));
+        }
+
+        [Fact]
+        public void RecognizeAndMakeMultiBuildsEachObjectOnceAndSkipsTypesThatAreNoDocumentObjects()
+        {
+            var source = new GH_Document();
+            var objs = new[] { Add(new Component_Addition(), 100, 100, source), Add(new Param_Point(), 20, 100, source),
+                               Add(new Param_Point(), 20, 200, source), Add(new Param_Point(), 20, 300, source) };
+            var create = new RemoCreate(Peer.Name, "s", source, objs);
+            create.instanciation_types[1] = typeof(System.Text.StringBuilder).FullName;
+            create.instanciation_types[2] = "NotLoadedPlugin.Component";
+            var doc = new GH_Document();
+            Ui(() => RemoCreate.RecognizeAndMakeMulti(create, doc));
+            Assert.Equal(new[] { objs[0].InstanceGuid, objs[3].InstanceGuid }, doc.Objects.Select(o => o.InstanceGuid));
         }
 
         [Fact]

@@ -76,6 +76,8 @@ namespace RemoSharpRhino.RemoCommand
                     }
                 }
             }
+            // Only document objects are created; a type that is not loaded here is skipped
+            if (!typeof(IGH_DocumentObject).IsAssignableFrom(type)) return;
 
             // Create the new object
             IGH_DocumentObject newObject = (IGH_DocumentObject)Activator.CreateInstance(type);
@@ -125,6 +127,8 @@ namespace RemoSharpRhino.RemoCommand
                             }
                         }
                     }
+                    // Only document objects are created; a type that is not loaded here is skipped
+                    if (!typeof(IGH_DocumentObject).IsAssignableFrom(type)) continue;
 
                     // Create the new object
                     IGH_DocumentObject newObject = (IGH_DocumentObject)Activator.CreateInstance(type);
@@ -138,10 +142,12 @@ namespace RemoSharpRhino.RemoCommand
                         newComponent.Params.RepairParamAssociations();
                         thisDoc.AddObject(newComponent, false, Int32.MaxValue);
                     }
-                    
-                    // we also add component if it was converted (very important!)
-                    RemoCommand.DeserializeComponent(newObject, remoCreate.sync_xml[i]);
-                    tempDoc.AddObject(newObject, false, Int32.MaxValue);
+                    else
+                    {
+                        // any other object goes through the temp doc, which is merged below
+                        RemoCommand.DeserializeComponent(newObject, remoCreate.sync_xml[i]);
+                        tempDoc.AddObject(newObject, false, Int32.MaxValue);
+                    }
                 }
 
             }

@@ -49,7 +49,7 @@ namespace RemoSharpRhino.RemoCommand
                     if (obj is not null)
                     {
                         obj.Attributes.Bounds = new RectangleF(this.xywh[i][0], this.xywh[i][1], this.xywh[i][2], this.xywh[i][3]);
-                        bool hasSavedPivot = this.xy[i][0] + this.xy[i][1] > 0f;
+                        bool hasSavedPivot = this.xy[i][0] != 0f || this.xy[i][1] != 0f;
                         obj.Attributes.Pivot = new PointF(
                             hasSavedPivot ? this.xy[i][0] : this.xywh[i][0],
                             hasSavedPivot ? this.xy[i][1] : this.xywh[i][1]
