@@ -23,6 +23,10 @@ namespace RemoSharpRhino.Tests
             Assert.Matches(@"^2 months and \d+ days? ago$", Ago(t => t.AddMonths(-2).AddDays(-10)));
             Assert.Equal("1 year and 2 months ago", Ago(t => t.AddMonths(-14)));
             Assert.Equal("Invalid date", RemoSharpWindow.GetTimeAgo("yesterday-ish"));
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try { Assert.Equal("30 seconds ago", Ago(t => t.AddSeconds(-30))); }
+            finally { Environment.SetEnvironmentVariable("TZ", null); TimeZoneInfo.ClearCachedData(); }
         }
 
         [Fact]

@@ -56,6 +56,12 @@ namespace RemoSharpRhino.Tests
             Assert.Equal(Email, Ui(() => Get<Eto.Forms.TextBox>(w, "UsernameTextBox").Text));
             Assert.Equal(Password, Ui(() => Get<Eto.Forms.PasswordBox>(w, "PasswordBox").Text));
 
+            File.Delete(CredentialsFile);
+            var credentials = new Credentials(Email, Password);
+            credentials.WriteToFile();
+            credentials.WriteToFile();
+            Assert.Equal(Password, Credentials.ReadFromFile().Password);
+
             new Credentials(Email, "Password").WriteToFile();
             Assert.Equal("Password", (string)JObject.Parse(File.ReadAllText(CredentialsFile))["Password"]);
         }

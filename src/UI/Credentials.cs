@@ -86,11 +86,11 @@ namespace RemoSharpRhino.UI
         {
             string password = this.Password;
             // Any value other than the placeholder is encrypted before serializing. The encrypted
-            // value is assigned to this.Password, so the instance is changed by this call.
+            // value goes only into the output, so the instance keeps its plain password.
             if (!this.Password.ToLower().Equals("password"))
-                this.Password = Utilities.EncryptPassword(password);
+                password = Utilities.EncryptPassword(password);
 
-            return JsonConvert.SerializeObject(this);
+            return JsonConvert.SerializeObject(new Credentials(this.Username, password));
         }
 
         /// <summary>

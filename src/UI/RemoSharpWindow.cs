@@ -815,6 +815,7 @@ namespace RemoSharpRhino.UI
                 activeCanvas.CanvasPrePaintObjects += HighlightRemoParameters;
                 activeCanvas.DocumentChanged += ActiveCanvas_DocumentChanged;
                 activeCanvas.KeyDown += Canvas_KeyDown;
+                activeCanvas.KeyUp += Canvas_KeyUp;
                 // Every attach adds the handler again. Callers must pair each true with a false,
                 // or events fire twice.
                 mouseTimer.Elapsed += MouseTimer_Tick;
@@ -832,6 +833,7 @@ namespace RemoSharpRhino.UI
                 activeCanvas.CanvasPrePaintObjects -= HighlightRemoParameters;
                 activeCanvas.DocumentChanged -= ActiveCanvas_DocumentChanged;
                 activeCanvas.KeyDown -= Canvas_KeyDown;
+                activeCanvas.KeyUp -= Canvas_KeyUp;
                 mouseTimer.Elapsed -= MouseTimer_Tick;
                 mouseTimer.AutoReset = false;
                 mouseTimer.Enabled = false;
@@ -859,7 +861,7 @@ namespace RemoSharpRhino.UI
         /// <summary>
         /// The local undo stack is cleared on Ctrl and on Ctrl+Z, so local undo has nothing to
         /// revert. Only a RemoUndo is sent to the session. controlDown covers a Z that arrives
-        /// without the Control flag after Ctrl was pressed.
+        /// without the Control flag while Ctrl is held; Canvas_KeyUp clears it.
         /// </summary>
         private void Canvas_KeyDown(object sender, KeyEventArgs e)
         {
@@ -878,6 +880,11 @@ namespace RemoSharpRhino.UI
                     messenger.SendMessage(undo.Serialize());
                 }
             }
+        }
+
+        private void Canvas_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.ControlKey) controlDown = false;
         }
 
         /// <summary>
@@ -931,7 +938,7 @@ namespace RemoSharpRhino.UI
             if (added) affectedObjects.Add(relay);
 
             // With no recipients, the target is recovered from the wire under the last mouse-up
-            // point within 8 units.
+            // point within 8 units, if there is one.
             if (relayRecipients.Count > 0)
             {
                 foreach (var recipient in relayRecipients)
@@ -949,9 +956,9 @@ namespace RemoSharpRhino.UI
                 IGH_Param source = null;
                 IGH_Param target = null;
                 Document.FindWireAt(mouseUp, 8, ref source, ref target);
-                if (target.Attributes.Parent == null)
+                if (target != null && target.Attributes.Parent == null)
                     affectedObjects.Add(target);
-                else
+                else if (target != null)
                     affectedObjects.Add(target.Attributes.Parent.DocObject);
             }
 
@@ -1244,15 +1251,15 @@ namespace RemoSharpRhino.UI
         }
 
         /// <summary>
-        /// Runs on a timer thread. The cursor position is only sent once x + y is positive, which
-        /// skips the initial 0,0 position. The canvas redraw is marshalled to the UI thread.
+        /// Runs on a timer thread. The cursor position is only sent once it is not 0,0, which
+        /// skips the initial position. The canvas redraw is marshalled to the UI thread.
         /// </summary>
         private void MouseTimer_Tick(object sender, ElapsedEventArgs e)
         {
             if (messenger == null)
                 return;
 
-            if (MouseLocation.x + MouseLocation.y > 0)
+            if (MouseLocation.x != 0 || MouseLocation.y != 0)
             {
                 if (messenger.IsConnected)
                 {
@@ -1373,7 +1380,8 @@ namespace RemoSharpRhino.UI
                     return;
                 }
 
-                sender.Graphics.DrawPath(new Pen(Color.AliceBlue, 10), DrawFilletedRectangle(placeRect, 0f));
+                using (var pen = new Pen(Color.AliceBlue, 10)) using (var path = DrawFilletedRectangle(placeRect, 0f))
+                    sender.Graphics.DrawPath(pen, path);
             }
 
             try
@@ -1382,7 +1390,8 @@ namespace RemoSharpRhino.UI
                 {
                     // Peer colours arrive as separate channels and are rebuilt with alpha first.
                     Color mouseColor = Color.FromArgb(remoMouse.a, remoMouse.r, remoMouse.g, remoMouse.b);
-                    sender.Graphics.DrawPath(new Pen(mouseColor, 1f), DrawUserLocation(remoMouse));
+                    using (var pen = new Pen(mouseColor, 1f)) using (var path = DrawUserLocation(remoMouse))
+                        sender.Graphics.DrawPath(pen, path);
                 }
             }
             catch
@@ -1425,7 +1434,8 @@ namespace RemoSharpRhino.UI
                         if (componentBounds == RectangleF.Empty)
                             continue;
 
-                        sender.Graphics.DrawPath(new Pen(infoColor, 0.25f), DrawComponentInformation(componentBounds, componentInfo));
+                        using (var pen = new Pen(infoColor, 0.25f)) using (var path = DrawComponentInformation(componentBounds, componentInfo))
+                            sender.Graphics.DrawPath(pen, path);
                     }
                 }
             }
@@ -1470,7 +1480,7 @@ namespace RemoSharpRhino.UI
        int minutes = (int)(timeDifference.TotalMinutes % 60);  
        return minutes == 0 ? $"{hours} hour{(hours == 1 ? "" : "s")} ago" : $"{hours} hour{(hours == 1 ? "" : "s")} and {minutes} minute{(minutes == 1 ? "" : "s")} ago"; 
    }  
-   else if (timeDifference.TotalDays < 30)  
+   else if (timeDifference.TotalDays < 30 || past.AddMonths(1) > currentTime)  
    {  
        int days = (int)timeDifference.TotalDays;
        return days == 1 ? "1 day ago" : $"{days} days ago";  
@@ -1542,8 +1552,8 @@ namespace RemoSharpRhino.UI
                 }
             );
 
-            var fontFamily = new FontFamily("Arial");
-            StringFormat format = new StringFormat(StringFormatFlags.NoClip);
+            using var fontFamily = new FontFamily("Arial");
+            using StringFormat format = new StringFormat(StringFormatFlags.NoClip);
             infoPath.AddString(info, fontFamily, 0, fontSize * 1.2f, valuePoint, format);
 
             return infoPath;
@@ -1565,8 +1575,8 @@ namespace RemoSharpRhino.UI
             mousePath.StartFigure();
             mousePath.AddPolygon(new[] { outerLeft, right, innerBottom, outerBottom });
 
-            var fontFamily = new FontFamily("Arial");
-            StringFormat format = new StringFormat(StringFormatFlags.NoClip);
+            using var fontFamily = new FontFamily("Arial");
+            using StringFormat format = new StringFormat(StringFormatFlags.NoClip);
             // Only the name before '@' is drawn next to the cursor.
             string username = remoMouse.username.Split('@')[0];
             mousePath.AddString(username, fontFamily, 0, size * 1.2f, name, format);
