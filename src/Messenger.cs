@@ -189,7 +189,8 @@ namespace RemoSharpRhino
         /// </summary>
         public void CleanAndReconnectClient()
         {
-            var closeDone = new ManualResetEvent(false);
+            using var closeDone = new ManualResetEvent(false);
+            EventHandler<CloseEventArgs> onCloseDone = (s, e) => closeDone.Set();
 
             try
             {
@@ -200,9 +201,9 @@ namespace RemoSharpRhino
                     _webSocket.OnError -= WebSocket_OnError;
                     StopReceiving();
 
-                    // A private close handler only signals the wait below; it stays on the
-                    // discarded socket.
-                    _webSocket.OnClose += (s, e) => closeDone.Set();
+                    // A private close handler only signals the wait below; it is detached
+                    // again before the wait handle is released.
+                    _webSocket.OnClose += onCloseDone;
 
                     if (_webSocket.IsAlive)
                     {
@@ -213,6 +214,7 @@ namespace RemoSharpRhino
                         if (!closed)
                             Utilities.Log("Warning: Connection did not close cleanly within timeout.");
                     }
+                    _webSocket.OnClose -= onCloseDone;
 
                     _webSocket = null;
                 }

@@ -71,11 +71,9 @@ namespace RemoSharpRhino
             foreach (var obj in objs)
             {
                 // Only the first namespace segment is compared, lowercased, so a type like
-                // "GhPython.X" matches any runner whose name contains "ghpython".
+                // "GhPython.X" matches any runner whose first segment is "ghpython".
                 var typeName = obj.GetType().FullName.Split('.')[0].ToLower();
-                // This is a substring test, so any type whose first segment appears inside a
-                // runner name is treated as a script component.
-                var isRunner = runners.Select(o => o.ToLower()).Any(t => t.Contains(typeName));
+                var isRunner = runners.Select(o => o.ToLower()).Any(t => t.Split('.')[0] == typeName);
                 if (isRunner)
                 {
                     obj.ExpireSolution(true);
@@ -187,7 +185,7 @@ namespace RemoSharpRhino
                 using (var icon = new Icon(ms))
                 {
                     // Convert icon to bitmap
-                    var bitmap = icon.ToBitmap();
+                    using var bitmap = icon.ToBitmap();
 
                     // It's often safer to return a clone since 'icon' will be disposed
                     return (Image)bitmap.Clone();
