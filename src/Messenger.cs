@@ -99,7 +99,7 @@ namespace RemoSharpRhino
         private void WebSocket_OnOpen(object sender, EventArgs e)
         {
             IsConnected = true;
-            // The first open announces Connect; every open after that announces Reconnect, because
+            // The first open announces handshake; every open after that announces reconnect, because
             // the flag is cleared below.
             LifeCycle actionType = intentionalConnection ? LifeCycle.handshake : LifeCycle.reconnect;
             var initialMessage = new RemoLifeCycle(username, session_id, actionType);
