@@ -125,15 +125,15 @@ namespace RemoSharpRhino.RemoCommand
                         sourceComponent.Params.RepairProxyParams(document);
                         sourceComponent.Params.RepairParamAssociations();
                     }
-                    var targetComponent1 = targetComp as IGH_Component;
-                    if (targetComponent1 is not null)
+                    var targetComponent = targetComp as IGH_Component;
+                    if (targetComponent is not null)
                     {
-                        foreach (IGH_Param inputParam in targetComponent1.Params.Input)
+                        foreach (IGH_Param inputParam in targetComponent.Params.Input)
                         {
                             inputParam.RelinkProxySources(document);
                         }
-                        targetComponent1.Params.RepairProxyParams(document);
-                        targetComponent1.Params.RepairParamAssociations();
+                        targetComponent.Params.RepairProxyParams(document);
+                        targetComponent.Params.RepairParamAssociations();
                     }
 
                     Utilities.UpdateWires(document);
@@ -207,7 +207,7 @@ namespace RemoSharpRhino.RemoCommand
                 sourceComponent.Params.RepairProxyParams(document);
                 sourceComponent.Params.RepairParamAssociations();
             }
-            else if (sourceComp as IGH_Param is IGH_Param sourceParameter)
+            else if (sourceComp is IGH_Param sourceParameter)
             {
                 // store all the wires of the parameter's output first
 
