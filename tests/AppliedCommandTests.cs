@@ -213,7 +213,7 @@ namespace RemoSharpRhino.Tests
             Assert.True(Pixels(below, slate) > 50);
             Assert.True(Pixels(new Rectangle(280, 183, 30, 12), slate) > 0, "the mover's time");
             Assert.Equal(0, Pixels(new Rectangle(0, 0, 140, 600), slate));
-            typeof(RemoSharpWindow).GetField("componentInfoDisplayTimeOut", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(w, DateTime.Now.AddSeconds(-10));
+            typeof(RemoSharpWindow).GetField("componentInfoDisplayStart", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(w, DateTime.Now.AddSeconds(-10));
             Assert.Equal(0, Pixels(below, slate));
         }
 

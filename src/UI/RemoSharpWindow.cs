@@ -43,7 +43,7 @@ namespace RemoSharpRhino.UI
         public static string RemoSharpVersion = "4.0.0.4";
         public static string DISCONNECT_MESSAGE = "DISCONNECT";
 
-        private DateTime componentInfoDisplayTimeOut;
+        private DateTime componentInfoDisplayStart;
 
         public Messenger messenger;
 
@@ -112,7 +112,7 @@ namespace RemoSharpRhino.UI
         /// A cryptographic generator is used so ids are hard to guess. The session box MaxLength of
         /// 25 leaves room for one extra typed character.
         /// </summary>
-        private static string GenerateRandomSessionIDAddress()
+        private static string GenerateRandomSessionID()
         {
             const string chars = "abcdefghijklmnopqrstuvwxyz0123456789";
             var result = chars[RandomNumberGenerator.GetInt32(0, 26)].ToString();
@@ -188,12 +188,12 @@ namespace RemoSharpRhino.UI
             Random rnd = new Random();
             // Each window picks a random, partly transparent (alpha 200) cursor colour. Peers draw
             // this user's cursor in that colour.
-            Color remosharp_pink = Color.FromArgb(200, rnd.Next(0, 256), rnd.Next(0, 256), rnd.Next(0, 256));
+            Color mouseColor = Color.FromArgb(200, rnd.Next(0, 256), rnd.Next(0, 256), rnd.Next(0, 256));
             // SessionIdTextBox already holds a generated id here. Connect overwrites username and
             // session id from the messenger, so these initial values only matter before
             // connecting.
-            MouseLocation = new RemoMouse(UsernameTextBox.Text, SessionIdTextBox.Text, 0, 0, remosharp_pink.R,
-                remosharp_pink.G, remosharp_pink.B, remosharp_pink.A);
+            MouseLocation = new RemoMouse(UsernameTextBox.Text, SessionIdTextBox.Text, 0, 0, mouseColor.R,
+                mouseColor.G, mouseColor.B, mouseColor.A);
 
             //user status stuff
             this.mouseTimer = new System.Timers.Timer(1000);
@@ -564,7 +564,7 @@ namespace RemoSharpRhino.UI
         {
             SessionIdTextBox = new TextBox
             {
-                Text = GenerateRandomSessionIDAddress(),
+                Text = GenerateRandomSessionID(),
                 Height = 30,
             };
             SessionIdCopyButton = new Button
@@ -1280,7 +1280,7 @@ namespace RemoSharpRhino.UI
         /// </summary>
         public void StartComponentInfoDisplay()
         {
-            componentInfoDisplayTimeOut = DateTime.Now;
+            componentInfoDisplayStart = DateTime.Now;
         }
 
         /// <summary>
@@ -1293,9 +1293,9 @@ namespace RemoSharpRhino.UI
 
             if (isScribble)
             {
-                RemoUpdateObject panelUpdate =
+                RemoUpdateObject scribbleUpdate =
                     new RemoUpdateObject(messenger.username, messenger.session_id, Document, new[] { (GH_Scribble)sender });
-                messenger.SendMessage(panelUpdate.Serialize());
+                messenger.SendMessage(scribbleUpdate.Serialize());
             }
         }
 
@@ -1370,9 +1370,9 @@ namespace RemoSharpRhino.UI
             foreach (var obj in canvasButtonsManager.SubscribedObjects)
             {
                 var placeRect = obj.Attributes.Bounds;
-                var tempDoc = obj.OnPingDocument();
+                var ownerDoc = obj.OnPingDocument();
 
-                if (tempDoc == null)
+                if (ownerDoc == null)
                 {
                     // The pass returns right after the removal, so the collection is not
                     // enumerated further after it changed.
@@ -1401,7 +1401,7 @@ namespace RemoSharpRhino.UI
             try
             {
                 DateTime now = System.DateTime.Now;
-                double secondsElapsed = (now - componentInfoDisplayTimeOut).TotalSeconds;
+                double secondsElapsed = (now - componentInfoDisplayStart).TotalSeconds;
 
                 // The bounds list drives the loop. Each per-user and timestamp list must have at
                 // least as many entries, or the catch ends the drawing.
