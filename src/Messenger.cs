@@ -68,8 +68,6 @@ namespace RemoSharpRhino
             // returns, so answers that arrive before the caller's StartReceiving are queued for it.
             StartReceiving(_earlyMessages.Enqueue);
             _webSocket.Connect();
-
-            Parent = parent;
         }
 
         private void WebSocket_OnError(object sender, WebSocketSharp.ErrorEventArgs e)

@@ -131,8 +131,7 @@ namespace RemoSharpRhino.RemoCommand
         {
             try
             {
-                RemoCommand outputCommand = this;
-                return JsonConvert.SerializeObject(outputCommand);
+                return JsonConvert.SerializeObject(this);
             }
             catch (Exception ex)
             {

@@ -1178,8 +1178,8 @@ namespace RemoSharpRhino.UI
 
             if (source == null || target == null) return;
 
-            var sourceObject = source.Attributes.Parent != null ? source.Attributes.Parent.DocObject : (IGH_DocumentObject)source;
-            var targetObject = target.Attributes.Parent != null ? target.Attributes.Parent.DocObject : (IGH_DocumentObject)target;
+            var sourceObject = source.Attributes.Parent != null ? source.Attributes.Parent.DocObject : source;
+            var targetObject = target.Attributes.Parent != null ? target.Attributes.Parent.DocObject : target;
 
             RemoWire remoWire = new RemoWire(messenger.username, messenger.session_id, Document, sourceObject.InstanceGuid, targetObject.InstanceGuid);
             
